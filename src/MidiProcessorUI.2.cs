@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using NAudio;
 using NAudio.Midi;
-using Soundigy.Controls;
 using Sanford.Multimedia.Midi;
 
 namespace MidiProcessor

@@ -6,9 +6,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Jacobi.Vst.Framework;
 using NAudio.Midi;
-using Lanvero.Kernel;
-using Lanvero.Plugins.Kernel;
-using Lanvero.Plugins.Plugins;
 
 namespace MidiProcessor
 {

@@ -4,7 +4,6 @@ using Jacobi.Vst.Core;
 using Jacobi.Vst.Framework;
 using Jacobi.Vst.Framework.Plugin;
 using Jacobi.Vst.Core.Plugin;
-using Jacobi.Vst.Framework.Plugin.VST1;
 using NAudio.Midi;
 
 using System.Reflection;

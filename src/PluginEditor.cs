@@ -235,6 +235,9 @@ namespace MidiProcessor
         public CheckBox MidiLearnOnIntMsgs { get { return _uiWrapper.Instance.SceneCycle; } }
         public CheckBox SendMessages { get { return _uiWrapper.Instance.SendMessages; } }
 
+        public bool fromHost { get { return _uiWrapper.Instance.fromHost; } }
+        public bool toHost { get { return _uiWrapper.Instance.toHost; } }
+
         public bool AudioThru { get { return _uiWrapper.Instance.AudioThru; } set { _uiWrapper.Instance.AudioThru = value; } }
 
         public int PrevSceneController

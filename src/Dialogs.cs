@@ -1,0 +1,238 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace MidiProcessor
+{
+    /// <summary>
+    /// Adds, edits and removes the window's variables.
+    /// </summary>
+    internal class ManageVariables : DialogBase
+    {
+        private ListBox list;
+        private TextBox name, description;
+        private NumericUpDown lower, upper, value;
+        private ComboBox kind;
+        private CheckBox up;
+
+        public ManageVariables(MidiProcessorUI ui) : base(ui, "Variables")
+        {
+            list = Field("Variables", new ListBox { Height = 100 });
+            name = Field("Name", new TextBox());
+            description = Field("Description", new TextBox());
+            lower = Number("Lower bound", -100000, 100000);
+            upper = Number("Upper bound", -100000, 100000);
+            kind = Choice("At the bounds", new[] { "Stop", "Wrap", "Go back" });
+            up = Check("Going up");
+            value = Number("Value", -100000, 100000);
+            Button("Add", 10, delegate { ui.variables.Add(Store(new Var())); Fill(); });
+            Button("Apply", 100, delegate { if (list.SelectedIndex >= 0) Store(ui.variables[list.SelectedIndex]); Fill(); });
+            Button("Remove", 190, delegate { if (list.SelectedIndex >= 0) ui.variables.RemoveAt(list.SelectedIndex); Fill(); });
+            CancelButton = Button("Close", 280, delegate { Close(); });
+            list.SelectedIndexChanged += delegate
+            {
+                if (list.SelectedIndex < 0)
+                    return;
+                Var v = ui.variables[list.SelectedIndex];
+                name.Text = v.Name;
+                description.Text = v.Description;
+                lower.Value = v.LBound;
+                upper.Value = v.UBound;
+                kind.SelectedIndex = v.Type;
+                up.Checked = v.Up;
+                value.Value = v.Value;
+            };
+            Fill();
+        }
+
+        private void Fill()
+        {
+            list.Items.Clear();
+            list.Items.AddRange(ui.variables.Select(v => (object)v.Name).ToArray());
+            ui.WVar.RefreshAll();
+        }
+
+        private Var Store(Var v)
+        {
+            v.Name = name.Text;
+            v.Description = description.Text;
+            v.LBound = (int)lower.Value;
+            v.UBound = (int)upper.Value;
+            v.Type = kind.SelectedIndex;
+            v.Up = up.Checked;
+            v.Value = (int)value.Value;
+            return v;
+        }
+    }
+
+    /// <summary>
+    /// Every variable with its value. It is shown again and again, so closing only hides it.
+    /// </summary>
+    internal class WatchVar : Form
+    {
+        private MidiProcessorUI ui;
+        private ListView list = new ListView { View = View.Details, Dock = DockStyle.Fill };
+
+        public WatchVar(MidiProcessorUI ui)
+        {
+            this.ui = ui;
+            Text = "Variables";
+            ClientSize = new Size(260, 200);
+            list.Columns.Add("Variable", 150);
+            list.Columns.Add("Value", 80);
+            Controls.Add(list);
+        }
+
+        public void RefreshAll()
+        {
+            list.Items.Clear();
+            foreach (Var v in ui.variables)
+                list.Items.Add(new ListViewItem(new[] { v.Name, v.Value.ToString() }));
+        }
+
+        public void Refresh(int index)
+        {
+            if (index < list.Items.Count)
+                list.Items[index].SubItems[1].Text = ui.variables[index].Value.ToString();
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+            base.OnFormClosing(e);
+        }
+    }
+
+    /// <summary>
+    /// The notice that no licence was found: the program runs in demo mode.
+    /// </summary>
+    internal class Welcome : DialogBase
+    {
+        public Welcome() : this(null)
+        {
+        }
+
+        public Welcome(MidiProcessorUI ui) : base(ui, "Welcome")
+        {
+            Field("", new Label { Text = "No licence was found, so MidiProcessor runs in demo mode: it stops processing 15 minutes after the start.", Height = 80 });
+            AcceptButton = Button("OK", 285, delegate { Close(); });
+        }
+    }
+
+    /// <summary>
+    /// A new scene from the current settings, or (with its index) a scene's name and state.
+    /// </summary>
+    internal class Preset : DialogBase
+    {
+        private TextBox name;
+        private CheckBox enabled;
+
+        public Preset(MidiProcessorUI ui) : this(ui, -1)
+        {
+        }
+
+        public Preset(MidiProcessorUI ui, int index) : base(ui, "Scene")
+        {
+            name = Field("Name", new TextBox());
+            enabled = Check("Enabled");
+            enabled.Checked = true;
+            if (index >= 0)
+            {
+                name.Text = ui.PresetsList[index].Name;
+                enabled.Checked = ui.PresetsList[index].Enabled;
+            }
+            Buttons(delegate
+            {
+                if (index < 0)
+                {
+                    MemoryStream data = new MemoryStream();
+                    ui.WriteSettings(new BinaryWriter(data));
+                    ui.PresetsList.Add(new PresetItem { Name = name.Text, Enabled = enabled.Checked, Data = data.ToArray() });
+                }
+                else
+                {
+                    ui.PresetsList[index].Name = name.Text;
+                    ui.PresetsList[index].Enabled = enabled.Checked;
+                    ui.PresetsCombo.Items[index] = name.Text;
+                }
+                DialogResult = DialogResult.Yes;
+            });
+        }
+    }
+
+    /// <summary>
+    /// The controller assignments: status, channel and controller (data 1) of each action, each
+    /// with a Learn button; and how manual sends queue.
+    /// </summary>
+    internal class PresetOptions : DialogBase
+    {
+        private static readonly string[] Actions = { "PrevScene", "NextScene", "SceneNo", "Prev", "Next", "MessageNo", "ClearEvents", "SendAll", "SendEnabled" };
+        private static readonly string[] Titles = { "Previous scene", "Next scene", "Scene number", "Previous message", "Next message", "Message number", "Clear events", "Send all", "Send enabled" };
+        private ComboBox[] kinds = new ComboBox[9];
+        private NumericUpDown[] channels = new NumericUpDown[9], controllers = new NumericUpDown[9];
+        private CheckBox enabledOnly, onTheEnd;
+        private int learning;
+
+        public PresetOptions(MidiProcessorUI ui) : base(ui, "Scene options")
+        {
+            for (int i = 0; i < 9; i++)
+            {
+                int action = i;
+                kinds[i] = Choice(Titles[i], new[] { "<None>" }.Concat(MessageDialog.Kinds));
+                channels[i] = Number(Titles[i] + ": channel", 1, 16);
+                controllers[i] = Number(Titles[i] + ": controller", 0, 127);
+                Button learn = new Button { Text = "Learn", Location = new Point(10, controllers[i].Top), Width = 60 };
+                learn.Click += delegate
+                {
+                    learning = action;
+                    ui._plugin._midiProcessor.LearnMode = (int)LearnModes.Presets;
+                };
+                Controls.Add(learn);
+                int status = Get(Actions[i] + "Status");
+                kinds[i].SelectedIndex = status >= 0x80 ? Math.Min(7, (status >> 4) - 7) : 0;
+                channels[i].Value = Math.Min(15, Math.Max(0, Get(Actions[i] + "Channel"))) + 1;
+                controllers[i].Value = Math.Min(127, Math.Max(0, Get(Actions[i] + "Controller")));
+            }
+            enabledOnly = Check("Scenes send enabled only");
+            enabledOnly.Checked = ui.SendEnabledOnly;
+            onTheEnd = Check("Manual sends at the end");
+            onTheEnd.Checked = ui.ManualSendOnTheEnd;
+            Buttons(delegate
+            {
+                for (int i = 0; i < 9; i++)
+                {
+                    Set(Actions[i] + "Status", kinds[i].SelectedIndex == 0 ? 0 : 0x70 + 16 * kinds[i].SelectedIndex);
+                    Set(Actions[i] + "Channel", (int)channels[i].Value - 1);
+                    Set(Actions[i] + "Controller", (int)controllers[i].Value);
+                }
+                ui.SendEnabledOnly = enabledOnly.Checked;
+                ui.ManualSendOnTheEnd = onTheEnd.Checked;
+                DialogResult = DialogResult.Yes;
+            });
+        }
+
+        private int Get(string field)
+        {
+            return (int)typeof(MidiProcessorUI).GetField(field).GetValue(ui);
+        }
+
+        private void Set(string field, int value)
+        {
+            typeof(MidiProcessorUI).GetField(field).SetValue(ui, value);
+        }
+
+        public override void Learn(byte[] data)
+        {
+            kinds[learning].SelectedIndex = Math.Max(1, Math.Min(7, (data[0] >> 4) - 7));
+            channels[learning].Value = (data[0] & 0x0F) + 1;
+            controllers[learning].Value = Math.Min(127, (int)data[1]);
+        }
+    }
+}

@@ -121,7 +121,7 @@ namespace MidiProcessor
 
         public Welcome(MidiProcessorUI ui) : base(ui, "Welcome")
         {
-            Field("", new Label { Text = "No licence was found, so MidiProcessor runs in demo mode: it stops processing 15 minutes after the start.", Height = 80 });
+            Field("", new Label { Text = "No licence was found, so MidiProcessor runs in demo mode: it stops processing 15 minutes after the start.", Height = 60 }).SetBounds(10, 10, 360, 60);
             AcceptButton = Button("OK", 285, delegate { Close(); });
         }
     }

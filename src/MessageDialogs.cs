@@ -80,6 +80,7 @@ namespace MidiProcessor
         public Controller(Type type) : base(type, "Note or controller")
         {
             StatusFields();
+            kind.SelectedIndex = 1;
             data1 = Number("Data 1", 0, 127);
             data2 = Number("Data 2", 0, 127);
             channelVariable = VariableChoice("Channel from variable");

@@ -10,7 +10,7 @@ namespace MidiProcessor
     {
         private IContainer components;
         private MenuStrip menuStrip;
-        private ToolStripMenuItem addToolStripMenuItem;
+        internal ToolStripMenuItem addToolStripMenuItem;
         private ToolStripMenuItem variableToolStripMenuItem;
         private CustomComboBox comboBox1;
         private CustomComboBox comboBox2;

@@ -122,6 +122,16 @@ namespace MidiProcessor
         }
 
         /// <summary>
+        /// A double click on message index of the list.
+        /// </summary>
+        internal static void DoubleClick(MidiProcessorUI ui, int index)
+        {
+            System.Drawing.Rectangle bounds = ui.listView.Items[index].Bounds;
+            typeof(MidiProcessorUI).GetMethod("MapListVw_MouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(ui, new object[] { ui.listView, new MouseEventArgs(MouseButtons.Left, 2, bounds.X + 5, bounds.Y + bounds.Height / 2, 0) });
+        }
+
+        /// <summary>
         /// Pumps this thread's messages until done holds or the time is up.
         /// </summary>
         internal static bool Until(Func<bool> done, int milliseconds = 3000)

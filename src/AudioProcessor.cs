@@ -75,6 +75,8 @@ namespace MidiProcessor
         public void Process(int sampleCount)
         {
             btime = Stopwatch.GetTimestamp();
+            if (_hostProcessor == null && _plugin.Host != null)
+                _hostProcessor = _plugin.Host.GetInstance<IVstMidiProcessor>();
 
             // Midi Processor
             if (!_plugin._pluginEditor.Mode || (_plugin._pluginEditor.Mode && (DateTime.Now - rt).TotalMinutes < 15))
@@ -147,6 +149,8 @@ namespace MidiProcessor
 
                 // Output events are cleared after sending so they go out only once. Anything added
                 // later in this block is sent on the next call.
+                if (_hostProcessor != null && _plugin._pluginEditor.toHost)
+                    _hostProcessor.Process(_midiProcessor.Events);
                 _midiProcessor.Events.Clear();
 
                 #region Neues MIDI-System

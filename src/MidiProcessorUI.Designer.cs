@@ -42,6 +42,7 @@ namespace MidiProcessor
             components = new Container();
             hrTimer = new Sanford.Multimedia.Midi.MidiInternalClock();
             MidiTimer = new System.Timers.Timer(1);
+            components.Add(MidiTimer);
             notifyIcon = new NotifyIcon(components);
             notifyIcon.Icon = SystemIcons.Application;
             notifyIcon.Text = "MidiProcessor";

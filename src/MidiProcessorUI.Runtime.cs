@@ -312,7 +312,7 @@ namespace MidiProcessor
                 case MessageTypes.SendGroup:
                     foreach (MessageItem member in mList)
                     {
-                        if (member.Groups.Exists(g => mi.GroupNum.Contains(groups.IndexOf(g))))
+                        if (member.Type != mi.Type && member.Groups.Exists(g => mi.GroupNum.Contains(groups.IndexOf(g))))
                             AddEvents(member, events, specials);
                     }
                     break;

@@ -124,7 +124,7 @@ namespace MidiProcessor
 
             if (_uiWrapper.Instance.PresetsList[i].Enabled)
             {
-                _uiWrapper.Instance.ReadSettings(new BinaryReader(new MemoryStream(_uiWrapper.Instance.PresetsList[_uiWrapper.Instance.PresetsCombo.SelectedIndex].Data)), true);
+                _uiWrapper.Instance.ReadSettings(new BinaryReader(new MemoryStream(_uiWrapper.Instance.PresetsList[i].Data)), true);
                 _uiWrapper.Instance.PresetsCombo.SelectedIndex = i;
             }
         }
@@ -161,7 +161,7 @@ namespace MidiProcessor
 
             if (_uiWrapper.Instance.PresetsList[i].Enabled)
             {
-                _uiWrapper.Instance.ReadSettings(new BinaryReader(new MemoryStream(_uiWrapper.Instance.PresetsList[_uiWrapper.Instance.PresetsCombo.SelectedIndex].Data)), true);
+                _uiWrapper.Instance.ReadSettings(new BinaryReader(new MemoryStream(_uiWrapper.Instance.PresetsList[i].Data)), true);
                 _uiWrapper.Instance.PresetsCombo.SelectedIndex = i;
             }
         }

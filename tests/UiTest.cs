@@ -122,6 +122,15 @@ namespace MidiProcessor
         }
 
         /// <summary>
+        /// Presses one of the window's buttons by its handler's name.
+        /// </summary>
+        internal static void Press(MidiProcessorUI ui, string handler)
+        {
+            typeof(MidiProcessorUI).GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(ui, new object[] { ui, EventArgs.Empty });
+        }
+
+        /// <summary>
         /// A double click on message index of the list.
         /// </summary>
         internal static void DoubleClick(MidiProcessorUI ui, int index)
@@ -175,8 +184,8 @@ namespace MidiProcessor
         {
             foreach (MidiProcessorUI ui in windows)
             {
-                ui.Close();
                 ui._plugin.Dispose();
+                ui.Dispose();
             }
         }
     }

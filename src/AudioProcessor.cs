@@ -72,6 +72,22 @@ namespace MidiProcessor
             rt = DateTime.Now;
         }
 
+        /// <summary>
+        /// The host's audio call: runs the block; passes the input through while AudioThru is on,
+        /// and while bypassed cleans the outputs once after each Resume.
+        /// </summary>
+        public override void Process(VstAudioBuffer[] inChannels, VstAudioBuffer[] outChannels)
+        {
+            Bypass = !_plugin._pluginEditor.AudioThru;
+            Process(outChannels[0].SampleCount);
+            for (int c = 0; c < outChannels.Length && (!Bypass || !OutAudioChannelsCleaned); c++)
+            {
+                for (int i = 0; i < outChannels[c].SampleCount; i++)
+                    outChannels[c][i] = Bypass ? 0 : inChannels[c][i];
+            }
+            OutAudioChannelsCleaned = Bypass;
+        }
+
         public void Process(int sampleCount)
         {
             btime = Stopwatch.GetTimestamp();

@@ -57,7 +57,7 @@ namespace MidiProcessor
             mList = new MessageList();
             ParameterFactory = new PluginParameterFactory();
 
-            this.mf = mf;
+            this.mf = mf ?? new MidiProcessorUI(this);
             CreateAudioProcessor(null);
             CreateEditor(null);
             CreatePersistence(null);
@@ -106,9 +106,10 @@ namespace MidiProcessor
         {
             try
             {
-                // A new processor is made only when the base class passes null. A missing
-                // dependency file is shown by name, and the passed instance (null) is returned.
-                if (instance == null)
+                // A new processor is made only when the base class passes null and none was made
+                // yet. A missing dependency file is shown by name, and the passed instance (or the
+                // processor made before) is returned.
+                if (instance == null && _audioProcessor == null)
                 {
                     _audioProcessor = new AudioProcessor(this);
                     return _audioProcessor;
@@ -118,17 +119,17 @@ namespace MidiProcessor
             {
                 MessageBox.Show(ex.FileName);
             }
-            return instance;
+            return instance ?? _audioProcessor;
         }
 
         protected override IVstPluginEditor CreateEditor(IVstPluginEditor instance)
         {
-            if (instance == null)
+            if (instance == null && _pluginEditor == null)
             {
                 _pluginEditor = new PluginEditor(this, mf);
                 return _pluginEditor;
             }
-            return instance;
+            return instance ?? _pluginEditor;
         }
 
         protected override IVstPluginPersistence CreatePersistence(IVstPluginPersistence instance)

@@ -6,7 +6,7 @@ using Jacobi.Vst.Framework.Plugin;
 namespace MidiProcessor
 {
     /// <summary>
-    /// Command stub that the host loads first; it builds the Plugin with no UI form.
+    /// Command stub that the host loads first; it builds the Plugin, which builds its own window.
     /// </summary>
     public class PluginCommandStub : StdPluginCommandStub
     {

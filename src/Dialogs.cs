@@ -121,7 +121,7 @@ namespace MidiProcessor
 
         public Welcome(MidiProcessorUI ui) : base(ui, "Welcome")
         {
-            Field("", new Label { Text = "No licence was found, so MidiProcessor runs in demo mode: it stops processing 15 minutes after the start.", Height = 60 }).SetBounds(10, 10, 360, 60);
+            Field("", new Label { Text = "No licence was found, so MidiProcessor runs in demo mode: it stops processing 15 minutes after the start.", Height = 60 });
             AcceptButton = Button("OK", 285, delegate { Close(); });
         }
     }
@@ -182,28 +182,33 @@ namespace MidiProcessor
 
         public PresetOptions(MidiProcessorUI ui) : base(ui, "Scene options")
         {
+            Controls.Add(new Label { Text = "Kind, channel, controller (data 1)", Location = new Point(135, top), Width = 300 });
             for (int i = 0; i < 9; i++)
             {
                 int action = i;
-                kinds[i] = Choice(Titles[i], new[] { "<None>" }.Concat(MessageDialog.Kinds));
-                channels[i] = Number(Titles[i] + ": channel", 1, 16);
-                controllers[i] = Number(Titles[i] + ": controller", 0, 127);
-                Button learn = new Button { Text = "Learn", Location = new Point(10, controllers[i].Top), Width = 60 };
+                top += 26;
+                kinds[i] = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(135, top), Width = 120 };
+                kinds[i].Items.AddRange(new[] { "<None>" }.Concat(MessageDialog.Kinds).ToArray<object>());
+                channels[i] = new NumericUpDown { Minimum = 1, Maximum = 16, Location = new Point(260, top), Width = 50 };
+                controllers[i] = new NumericUpDown { Maximum = 127, Location = new Point(315, top), Width = 55 };
+                Button learn = new Button { Text = "Learn", Location = new Point(375, top), Width = 60 };
                 learn.Click += delegate
                 {
                     learning = action;
                     ui._plugin._midiProcessor.LearnMode = (int)LearnModes.Presets;
                 };
-                Controls.Add(learn);
+                Controls.AddRange(new Control[] { new Label { Text = Titles[i], Location = new Point(10, top + 4), Width = 120 }, kinds[i], channels[i], controllers[i], learn });
                 int status = Get(Actions[i] + "Status");
                 kinds[i].SelectedIndex = status >= 0x80 ? Math.Min(7, (status >> 4) - 7) : 0;
                 channels[i].Value = Math.Min(15, Math.Max(0, Get(Actions[i] + "Channel"))) + 1;
                 controllers[i].Value = Math.Min(127, Math.Max(0, Get(Actions[i] + "Controller")));
             }
+            top += 34;
             enabledOnly = Check("Scenes send enabled only");
             enabledOnly.Checked = ui.SendEnabledOnly;
             onTheEnd = Check("Manual sends at the end");
             onTheEnd.Checked = ui.ManualSendOnTheEnd;
+            ClientSize = new Size(445, ClientSize.Height);
             Buttons(delegate
             {
                 for (int i = 0; i < 9; i++)

@@ -84,8 +84,7 @@ namespace MidiProcessor
             {
                 try
                 {
-                    Assert.True(Until(() => Run("xdotool", "search --name ^Welcome$ key --window %1 Return") == 0, 20000));
-                    Assert.True(Until(() => Output().Contains("F8"), 10000));
+                    Assert.True(Until(() => Run("xdotool", "search --onlyvisible --name ^Welcome$ key --window %1 Return") >= 0 && Until(() => Output().Contains("F8"), 1000), 20000));
                 }
                 finally
                 {

@@ -52,6 +52,20 @@ namespace MidiProcessor
         }
 
         [Fact]
+        public void ClearEventsAssignmentDropsWhatIsQueued()
+        {
+            MidiProcessorUI ui = Connected();
+            ui.mList.AddRange(new[] { new MessageItem { Type = (int)MessageTypes.Wait, WaitTime = 300 }, Note(60) });
+            ui.ClearEventsStatus = 0x90;
+            ui.ClearEventsController = 1;
+            ui.SendAll();
+            Input("90 01 01");
+            Assert.True(Until(() => ui._plugin._audioProcessor.mec == 0));
+            Pump(400);
+            Assert.Empty(Output());
+        }
+
+        [Fact]
         public void TriggerQueuesItsMessagesAndFilterSwallowsTheInput()
         {
             MidiProcessorUI ui = Connected();
@@ -74,7 +88,7 @@ namespace MidiProcessor
         {
             MidiProcessorUI ui = Connected();
             AddMessage(ui, MessageTypes.Transform, "Name", "CC1 to CC7", "Channels", new[] { 0 }, "Kinds", new[] { 3 },
-                "In: data 1", 1, "In: data 1 from", 1, "Kind", 3, "Out: data 1", 1, "Out: data 1 from", 7);
+                "In: data 1", 1, "In: data 1 from", 1, "Kind", 3, "Out: data 1", 1, "Out: data 1 from", 7, "Out: data 2", 2, "Out: data 2 to", 63);
             MessageItem transform = ui.mList[0];
             AddMessage(ui, MessageTypes.CancelTransform, "Transformations", new[] { 0 });
             ui.SendMessage(0);
@@ -82,7 +96,7 @@ namespace MidiProcessor
             Assert.True(Until(() => ui.listView.Items[0].Text.EndsWith(" [R]")));
             Input("B0 01 22");
             Assert.True(Until(() => Output().Length == 1));
-            Assert.Equal("B0 07 22", Output()[0]);
+            Assert.Equal("B0 07 10", Output()[0]);
             ui.SendMessage(1);
             Assert.True(Until(() => !ui._plugin._midiProcessor.Transformations.Contains(transform)));
             Input("B0 01 22");

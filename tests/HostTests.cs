@@ -33,7 +33,10 @@ namespace MidiProcessor
             if (folder == null)
                 Devices("Synth.out");
             WhenShown<Welcome>(w => ((Button)w.AcceptButton).PerformClick());
-            Plugin plugin = (Plugin)new PluginCommandStub().CreatePlugin(this);
+            PluginCommandStub stub = new PluginCommandStub();
+            Plugin plugin = (Plugin)stub.CreatePlugin(this);
+            Assert.Equal(VstCanDoResult.Yes, stub.CanDo("receiveVstMidiEvent"));
+            Assert.Equal(VstCanDoResult.No, stub.CanDo("offline"));
             ui = (MidiProcessorUI)plugin._pluginEditor.listView.FindForm();
             Track(ui);
             return plugin;

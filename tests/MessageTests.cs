@@ -53,6 +53,21 @@ namespace MidiProcessor
         }
 
         [Fact]
+        public void VariableLengthensAWait()
+        {
+            MidiProcessorUI ui = Start();
+            OpenOutput(ui);
+            ui.variables.Add(new Var { Name = "beats", UBound = 100, Value = 10 });
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
+            AddMessage(ui, MessageTypes.Wait, "Milliseconds", 100, "Longer by variable", 1, "Milliseconds a unit", 20);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
+            ui.SendAll();
+            Assert.True(Until(() => Output().Length == 2));
+            int[] times = Lines("Synth.out").Select(l => int.Parse(l.Split(' ')[0])).ToArray();
+            Assert.InRange(times[1] - times[0], 280, 400);
+        }
+
+        [Fact]
         public void SendEnabledLeavesDisabledMessagesOut()
         {
             MidiProcessorUI ui = Start();

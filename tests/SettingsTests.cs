@@ -69,6 +69,26 @@ namespace MidiProcessor
         }
 
         [Fact]
+        public void ReadingSkipsDevicesThatAreGoneAndRefusesAnotherVersion()
+        {
+            Devices("Keys.in", "Monitor.out", "Synth.out");
+            MidiProcessorUI ui = Start();
+            OpenOutput(ui, 0);
+            byte[] written = Settings(ui);
+            ui._plugin.Dispose();
+
+            Devices("Keys.in", "Synth.out");
+            MidiProcessorUI fresh = Start();
+            Read(fresh, written);
+            Assert.Empty(fresh.MidiOutDevice);
+            Assert.Equal("<None>", fresh.MidiOutList.Text);
+            fresh.mList.Add(new MessageItem());
+            written[0]++;
+            Assert.Throws<InvalidDataException>(() => Read(fresh, written));
+            Assert.Single(fresh.mList);
+        }
+
+        [Fact]
         public void SettingsFileNamedAtTheStartIsLoaded()
         {
             MidiProcessorUI ui = Start();

@@ -306,7 +306,14 @@ namespace MidiProcessor
 
         protected override bool Store(MessageItem mi)
         {
-            mi.SysExData = bytes.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b, 16)).ToArray();
+            try
+            {
+                mi.SysExData = bytes.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b, 16)).ToArray();
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
             return base.Store(mi);
         }
 

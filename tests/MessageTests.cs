@@ -6,6 +6,17 @@ namespace MidiProcessor
 {
     public class MessageTests : UiTest
     {
+        /// <summary>
+        /// Send all; the milliseconds between the two messages that reach the output.
+        /// </summary>
+        private int GapOfSendAll(MidiProcessorUI ui)
+        {
+            ui.SendAll();
+            Assert.True(Until(() => Output().Length == 2));
+            int[] times = Lines("Synth.out").Select(l => int.Parse(l.Split(' ')[0])).ToArray();
+            return times[1] - times[0];
+        }
+
         [Fact]
         public void MessageAddedThroughTheChooserIsShownCheckedAndItsCheckBoxTogglesEnabled()
         {
@@ -46,10 +57,7 @@ namespace MidiProcessor
             AddMessage(ui, MessageTypes.Note, "Data 1", 60);
             AddMessage(ui, MessageTypes.Wait, "Milliseconds", 300);
             AddMessage(ui, MessageTypes.Note, "Data 1", 62);
-            ui.SendAll();
-            Assert.True(Until(() => Output().Length == 2));
-            int[] times = Lines("Synth.out").Select(l => int.Parse(l.Split(' ')[0])).ToArray();
-            Assert.InRange(times[1] - times[0], 280, 400);
+            Assert.InRange(GapOfSendAll(ui), 280, 400);
         }
 
         [Fact]
@@ -61,10 +69,7 @@ namespace MidiProcessor
             AddMessage(ui, MessageTypes.Note, "Data 1", 60);
             AddMessage(ui, MessageTypes.Wait, "Milliseconds", 100, "Longer by variable", 1, "Milliseconds a unit", 20);
             AddMessage(ui, MessageTypes.Note, "Data 1", 62);
-            ui.SendAll();
-            Assert.True(Until(() => Output().Length == 2));
-            int[] times = Lines("Synth.out").Select(l => int.Parse(l.Split(' ')[0])).ToArray();
-            Assert.InRange(times[1] - times[0], 280, 400);
+            Assert.InRange(GapOfSendAll(ui), 280, 400);
         }
 
         [Fact]

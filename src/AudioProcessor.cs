@@ -341,12 +341,13 @@ namespace MidiProcessor
                                 // 882 frames. NoteLength 0 means no variable is used.
                                 int length2 = (ev.NoteLength == 0 ? (int)Math.Max(1, evt.DeltaFrames) : (int)Math.Max(1, evt.DeltaFrames + _plugin._pluginEditor.variables()[ev.NoteLength - 1].Value * ev.Param * this.SampleRate / 1000));
                                 // Tempo-based wait: Detune / NoteOffVelocity beats at the current
-                                // BPM, times 60000. Example: 1 / 4 at 120 BPM gives 125.
+                                // BPM, times 60000 milliseconds, waited in frames. Example: 1 / 4 at
+                                // 120 BPM gives 125 ms.
                                 double length = ev.Detune * 1.0 / ev.NoteOffVelocity / _plugin._pluginEditor.getBPM() * 60000 + rest2;
                                 // The fractional part is carried into the next wait so repeated
                                 // rounding does not make the sequence drift.
                                 rest2 = length - (int)length;
-                                Waiting = ev.NoteOffset == 1 ? length2 : (int)length;
+                                Waiting = ev.NoteOffset == 1 ? length2 : (int)(length * this.SampleRate / 1000);
                                 _midiProcessor.MessageEvents.Remove(evt);
                                 mec--;
                                 ctr--;

@@ -61,6 +61,17 @@ namespace MidiProcessor
         }
 
         [Fact]
+        public void WaitInBeatsFollowsTheTempo()
+        {
+            MidiProcessorUI ui = Start();
+            OpenOutput(ui);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
+            AddMessage(ui, MessageTypes.Wait, "Beats (0: milliseconds)", 1, "Beats divided by", 2);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
+            Assert.InRange(GapOfSendAll(ui), 230, 350);
+        }
+
+        [Fact]
         public void VariableLengthensAWait()
         {
             MidiProcessorUI ui = Start();

@@ -327,7 +327,13 @@ namespace NAudio.Midi
                     line.Append(' ').Append(bytes[i].ToString("X2", CultureInfo.InvariantCulture));
                 }
                 line.Append('\n');
-                File.AppendAllText(path, line.ToString());
+                // Shared for reading and writing, so that a reader of the file (a test, say) and this
+                // device do not lock each other out.
+                using (FileStream fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    byte[] text = Encoding.ASCII.GetBytes(line.ToString());
+                    fs.Write(text, 0, text.Length);
+                }
             }
         }
     }

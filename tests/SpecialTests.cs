@@ -50,7 +50,7 @@ namespace MidiProcessor
                 int sent = Output().Length;
                 Pump(150);
                 Assert.Equal(sent, Output().Length);
-                System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "Synth.out"), "");
+                new System.IO.FileStream(System.IO.Path.Combine(folder, "Synth.out"), System.IO.FileMode.Truncate, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete).Dispose();
             }
         }
 

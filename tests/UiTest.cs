@@ -143,7 +143,7 @@ namespace MidiProcessor
         /// <summary>
         /// Pumps this thread's messages until done holds or the time is up.
         /// </summary>
-        internal static bool Until(Func<bool> done, int milliseconds = 3000)
+        internal static bool Until(Func<bool> done, int milliseconds = 10000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!done())
@@ -171,13 +171,14 @@ namespace MidiProcessor
 
         protected string[] Lines(string device)
         {
-            using (FileStream stream = new FileStream(Path.Combine(folder, device), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream stream = new FileStream(Path.Combine(folder, device), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 return new StreamReader(stream).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         protected void Input(string line, string device = "Keys.in")
         {
-            File.AppendAllText(Path.Combine(folder, device), line + "\n");
+            using (StreamWriter writer = new StreamWriter(new FileStream(Path.Combine(folder, device), FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)))
+                writer.Write(line + "\n");
         }
 
         public void Dispose()

@@ -7,10 +7,15 @@ namespace MidiProcessor
     public class MessageTests : UiTest
     {
         /// <summary>
-        /// Send all; the milliseconds between the two messages that reach the output.
+        /// A note, a wait with these fields and a note, sent with Send all; the milliseconds
+        /// between the two notes at the output.
         /// </summary>
-        private int GapOfSendAll(MidiProcessorUI ui)
+        private int GapAroundWait(MidiProcessorUI ui, params object[] waitFields)
         {
+            OpenOutput(ui);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
+            AddMessage(ui, MessageTypes.Wait, waitFields);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
             ui.SendAll();
             Assert.True(Until(() => Output().Length == 2));
             int[] times = Lines("Synth.out").Select(l => int.Parse(l.Split(' ')[0])).ToArray();
@@ -52,35 +57,21 @@ namespace MidiProcessor
         [Fact]
         public void WaitDelaysTheNextMessage()
         {
-            MidiProcessorUI ui = Start();
-            OpenOutput(ui);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
-            AddMessage(ui, MessageTypes.Wait, "Milliseconds", 300);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
-            Assert.InRange(GapOfSendAll(ui), 280, 400);
+            Assert.InRange(GapAroundWait(Start(), "Milliseconds", 300), 280, 400);
         }
 
         [Fact]
         public void WaitInBeatsFollowsTheTempo()
         {
-            MidiProcessorUI ui = Start();
-            OpenOutput(ui);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
-            AddMessage(ui, MessageTypes.Wait, "Beats (0: milliseconds)", 1, "Beats divided by", 2);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
-            Assert.InRange(GapOfSendAll(ui), 230, 350);
+            Assert.InRange(GapAroundWait(Start(), "Beats (0: milliseconds)", 1, "Beats divided by", 2), 230, 350);
         }
 
         [Fact]
         public void VariableLengthensAWait()
         {
             MidiProcessorUI ui = Start();
-            OpenOutput(ui);
             ui.variables.Add(new Var { Name = "beats", UBound = 100, Value = 10 });
-            AddMessage(ui, MessageTypes.Note, "Data 1", 60);
-            AddMessage(ui, MessageTypes.Wait, "Milliseconds", 100, "Longer by variable", 1, "Milliseconds a unit", 20);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 62);
-            Assert.InRange(GapOfSendAll(ui), 280, 400);
+            Assert.InRange(GapAroundWait(ui, "Milliseconds", 100, "Longer by variable", 1, "Milliseconds a unit", 20), 280, 400);
         }
 
         [Fact]

@@ -310,7 +310,7 @@ namespace MidiProcessor
             {
                 mi.SysExData = bytes.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(b => Convert.ToByte(b, 16)).ToArray();
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException || e is OverflowException)
             {
                 return false;
             }

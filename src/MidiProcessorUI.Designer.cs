@@ -91,6 +91,7 @@ namespace MidiProcessor
             MapListVw.ItemChecked += MapListVw_ItemChecked;
             MapListVw.SelectedIndexChanged += MapListVw_SelectedIndexChanged;
             MapListVw.MouseDoubleClick += MapListVw_MouseDoubleClick;
+            MapListVw.DoubleClick += MapListVw_DoubleClick;
 
             SendBtn = Button("Send", 540, 116, SendBtn_Click);
             SendAllBtn = Button("Send all", 540, 146, SendAllBtn_Click);

@@ -370,10 +370,16 @@ namespace MidiProcessor
 
             if (MapListVw.SelectedItems.Count > 0)
             {
-                foreach (ListViewItem item in this.MapListVw.SelectedItems)
+                // At the front each message goes before the one queued before it, so the
+                // selection is walked backwards there, as in SendAll.
+                IEnumerable<ListViewItem> selected = MapListVw.SelectedItems.Cast<ListViewItem>();
+                lock (_plugin._midiProcessor.MessageEvents)
                 {
-                    MessageItem mi = (MessageItem)item.Tag;
-                    PutMessageItemInQueue(mi, ManualSendOnTheEnd);
+                    foreach (ListViewItem item in ManualSendOnTheEnd ? selected : selected.Reverse())
+                    {
+                        MessageItem mi = (MessageItem)item.Tag;
+                        PutMessageItemInQueue(mi, ManualSendOnTheEnd);
+                    }
                 }
             }
         }

@@ -46,12 +46,34 @@ namespace MidiProcessor
             OpenOutput(ui);
             AddMessage(ui, MessageTypes.Note, "Channel", 2, "Data 1", 60, "Data 2", 100);
             AddMessage(ui, MessageTypes.BankProgramChange, "Bank change", true, "Bank (controller 0)", 1, "Bank (controller 32)", 2, "Program change", true, "Program", 5);
-            AddMessage(ui, MessageTypes.SysEx, "Bytes (hex)", "F0 7E 7F 09 01 F7");
+            WhenShown<Type>(t => t.Controls.OfType<Button>().First(b => b.Text == "SysEx").PerformClick());
+            WhenShown<SysEx>(d =>
+            {
+                Accept(d, "Bytes (hex)", "F0 7E 100 F7");
+                Accept(d, "Bytes (hex)", "F0 7E 7F 09 01 F7");
+            });
+            ui.addToolStripMenuItem.PerformClick();
             AddMessage(ui, MessageTypes.AnyMM, "Status", 0xE0, "Data 1", 0, "Data 2", 64);
             ui.SendAll();
             string[] expected = { "91 3C 64", "B0 00 01", "B0 20 02", "C0 05", "F0 7E 7F 09 01 F7", "E0 00 40" };
             Assert.True(Until(() => Output().Length == 6));
             Assert.Equal(expected, Output());
+        }
+
+        [Fact]
+        public void SendGivesTheSelectionInListOrder()
+        {
+            MidiProcessorUI ui = Start();
+            OpenOutput(ui);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60, "Data 2", 100);
+            AddMessage(ui, MessageTypes.Wait, "Milliseconds", 100);
+            AddMessage(ui, MessageTypes.Note, "Kind", 0, "Data 1", 60);
+            ui.Show();
+            foreach (ListViewItem item in ui.listView.Items)
+                item.Selected = true;
+            Press(ui, "SendBtn_Click");
+            Assert.True(Until(() => Output().Length == 2));
+            Assert.Equal(new[] { "90 3C 64", "80 3C 00" }, Output());
         }
 
         [Fact]
@@ -100,6 +122,7 @@ namespace MidiProcessor
             WhenShown<Controller>(d => Accept(d, "Data 1", 64, "Data 2", 20));
             DoubleClick(ui, 0);
             Assert.Equal(new byte[] { 64, 20 }, new[] { twin.Param1, twin.Param2 });
+            Assert.True(head.Enabled);
             Assert.Equal("Twin", twin.Name);
         }
     }

@@ -131,13 +131,23 @@ namespace MidiProcessor
         }
 
         /// <summary>
-        /// A double click on message index of the list.
+        /// A double click on message index of the shown list, as the list view takes it: the second
+        /// click flips the item's check box, then the list raises MouseDoubleClick and DoubleClick.
         /// </summary>
         internal static void DoubleClick(MidiProcessorUI ui, int index)
         {
-            System.Drawing.Rectangle bounds = ui.listView.Items[index].Bounds;
-            typeof(MidiProcessorUI).GetMethod("MapListVw_MouseDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(ui, new object[] { ui.listView, new MouseEventArgs(MouseButtons.Left, 2, bounds.X + 5, bounds.Y + bounds.Height / 2, 0) });
+            ui.Show();
+            ListViewItem item = ui.listView.Items[index];
+            System.Drawing.Rectangle bounds = item.Bounds;
+            item.Selected = true;
+            item.Checked = !item.Checked;
+            Raise(ui.listView, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, bounds.X + 5, bounds.Y + bounds.Height / 2, 0));
+            Raise(ui.listView, "OnDoubleClick", EventArgs.Empty);
+        }
+
+        private static void Raise(Control control, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { e });
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace MidiProcessor
             value = Number("Value", -100000, 100000);
             Button("Add", 10, delegate { ui.variables.Add(Store(new Var())); Fill(); });
             Button("Apply", 100, delegate { if (list.SelectedIndex >= 0) Store(ui.variables[list.SelectedIndex]); Fill(); });
-            Button("Remove", 190, delegate { if (list.SelectedIndex >= 0) ui.variables.RemoveAt(list.SelectedIndex); Fill(); });
+            Button("Remove", 190, delegate { if (list.SelectedIndex >= 0) Remove(list.SelectedIndex); Fill(); });
             CancelButton = Button("Close", 280, delegate { Close(); });
             list.SelectedIndexChanged += delegate
             {
@@ -53,6 +54,27 @@ namespace MidiProcessor
             list.Items.Clear();
             list.Items.AddRange(ui.variables.Select(v => (object)v.Name).ToArray());
             ui.WVar.RefreshAll();
+        }
+
+        /// <summary>
+        /// Removes variable index. Messages hold variables by index (1-based in Variables, 0-based
+        /// in a variable message's Trans1.Channel): those on a later variable keep it, and those on
+        /// this one no longer take a variable.
+        /// </summary>
+        private void Remove(int index)
+        {
+            ui.variables.RemoveAt(index);
+            // Linked twins share these objects, so each is renumbered once.
+            foreach (Dictionary<string, int> variables in ui.mList.Select(m => m.Variables).Distinct())
+            {
+                foreach (string key in variables.Keys.ToList())
+                {
+                    int v = variables[key];
+                    variables[key] = v > index + 1 ? v - 1 : v == index + 1 ? 0 : v;
+                }
+            }
+            foreach (TriggerItem t in ui.mList.Where(m => m.Type == (int)MessageTypes.Variable).Select(m => m.Trans1).Distinct())
+                t.Channel = t.Channel.Where(v => v != index).Select(v => v > index ? v - 1 : v).ToList();
         }
 
         private Var Store(Var v)

@@ -46,6 +46,27 @@ namespace MidiProcessor
         }
 
         [Fact]
+        public void RemovingAVariableKeepsLaterOnesAndDropsItsOwn()
+        {
+            MidiProcessorUI ui = Start();
+            OpenOutput(ui);
+            ui.variables.Add(new Var { Name = "Note", UBound = 100, Value = 5 });
+            ui.variables.Add(new Var { Name = "Vel", UBound = 100, Value = 50 });
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60, "Data 2", 10, "Data 2 from variable", 2);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 62, "Data 2", 10, "Data 2 from variable", 1);
+            WhenShown<ManageVariables>(d =>
+            {
+                ((ListBox)d.Fields["Variables"]).SelectedIndex = 0;
+                d.Controls.OfType<Button>().First(b => b.Text == "Remove").PerformClick();
+                d.Close();
+            });
+            Press(ui, "button25_Click");
+            ui.SendAll();
+            Assert.True(Until(() => Output().Length == 2));
+            Assert.Equal(new[] { "90 3C 3C", "90 3E 0A" }, Output());
+        }
+
+        [Fact]
         public void ManageVariablesAddsAndRemoves()
         {
             MidiProcessorUI ui = Start();

@@ -35,6 +35,7 @@ namespace MidiProcessor
         private int maxticks;
         private int ticks;
         private VstEventCollection vec;
+        private float[] peaks = new float[2];
 
         /// <summary>
         /// Remainder in [0, d2) for positive d2, unlike C#'s %, which keeps the sign of d1.
@@ -79,13 +80,25 @@ namespace MidiProcessor
         public override void Process(VstAudioBuffer[] inChannels, VstAudioBuffer[] outChannels)
         {
             Bypass = !_plugin._pluginEditor.AudioThru;
-            Process(outChannels[0].SampleCount);
             for (int c = 0; c < outChannels.Length && (!Bypass || !OutAudioChannelsCleaned); c++)
             {
+                peaks[c] = 0;
                 for (int i = 0; i < outChannels[c].SampleCount; i++)
+                {
                     outChannels[c][i] = Bypass ? 0 : inChannels[c][i];
+                    peaks[c] = Math.Max(peaks[c], Math.Abs(outChannels[c][i]));
+                }
             }
             OutAudioChannelsCleaned = Bypass;
+            Process(outChannels[0].SampleCount);
+        }
+
+        /// <summary>
+        /// False once the demo's 15 minutes have passed: processing and the MIDI clock stop.
+        /// </summary>
+        public bool Running
+        {
+            get { return !_plugin._pluginEditor.Mode || (DateTime.Now - rt).TotalMinutes < 15; }
         }
 
         public void Process(int sampleCount)
@@ -699,6 +712,10 @@ namespace MidiProcessor
             {
                 if (audioCounter >= 2 * maxEmpty)
                 {
+                    // The meters show each channel's peak of the block that the host passed.
+                    int left = (int)(peaks[0] * 100), right = (int)(peaks[1] * 100);
+                    _plugin.InvokeOnUI(() => { _plugin._pluginEditor.SetVUMeter(4, left); });
+                    _plugin.InvokeOnUI(() => { _plugin._pluginEditor.SetVUMeter(5, right); });
                     audioCounter = 0;
                 }
                 OutAudioChannelsCleaned = false;

@@ -38,6 +38,7 @@ namespace MidiProcessor
         private bool standalone;
         private Stopwatch blockClock = new Stopwatch();
         private long blocksDone;
+        private int clockTicks;
         private static readonly string[] OwnFields = { "Name", "Description", "Enabled", "Linked", "LinkNum", "Base", "Event", "Groups" };
 
         /// <summary>
@@ -147,9 +148,13 @@ namespace MidiProcessor
             }
         }
 
+        /// <summary>
+        /// SetTempo gives the clock half a beat, so every second of its 24 ticks is one MIDI clock
+        /// (24 a beat); it stops with processing when the demo time is over.
+        /// </summary>
         private void hrTimer_Tick(object sender, EventArgs e)
         {
-            if (MidiSync.Checked)
+            if (++clockTicks % 2 == 0 && MidiSync.Checked && _plugin._audioProcessor.Running)
             {
                 foreach (MidiOut m in MidiOutDevice.ToArray())
                     m.Send(0xF8, 0, 0);

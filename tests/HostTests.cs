@@ -67,14 +67,22 @@ namespace MidiProcessor
             VstAudioBuffer[] inputs = { new VstAudioBuffer(64), new VstAudioBuffer(64) };
             VstAudioBuffer[] outputs = { new VstAudioBuffer(64), new VstAudioBuffer(64) };
             for (int i = 0; i < 64; i++)
-                inputs[0][i] = inputs[1][i] = i / 64f;
+            {
+                inputs[0][i] = i / 64f;
+                inputs[1][i] = i / 128f;
+            }
+            ProgressBar[] meters = ui.Controls.OfType<ProgressBar>().ToArray();
             ui.AudioThru = true;
-            audio.Process(inputs, outputs);
-            Assert.Equal(0.5f, outputs[1][32]);
+            for (int block = 0; block < 20; block++)
+                audio.Process(inputs, outputs);
+            Assert.Equal(0.25f, outputs[1][32]);
+            Assert.True(Until(() => meters[1].Value == 98 && meters[2].Value == 49));
             ui.AudioThru = false;
             plugin.Resume();
-            audio.Process(inputs, outputs);
+            for (int block = 0; block < 20; block++)
+                audio.Process(inputs, outputs);
             Assert.Equal(0f, outputs[1][32]);
+            Assert.True(Until(() => meters[1].Value == 0 && meters[2].Value == 0));
         }
 
         [Fact]

@@ -65,14 +65,22 @@ namespace MidiProcessor
         }
 
         [Fact]
-        public void MidiClockGoesOutOnlyWithMidiSync()
+        public void MidiClockGoesOutWithMidiSync24ABeatUntilTheDemoEnds()
         {
             MidiProcessorUI ui = Start();
             OpenOutput(ui);
             Pump(200);
             Assert.DoesNotContain("F8", Output());
             ui.MidiSync.Checked = true;
-            Assert.True(Until(() => Output().Count(l => l == "F8") > 10));
+            Assert.True(Until(() => Output().Count(l => l == "F8") > 100));
+            int[] times = Lines("Synth.out").Where(l => l.EndsWith(" F8")).Select(l => int.Parse(l.Split(' ')[0])).ToArray();
+            Assert.InRange((times.Length - 1) * 60000.0 / ui.bpm / (times.Last() - times.First()), 21, 27);
+            typeof(AudioProcessor).GetField("rt", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(ui._plugin._audioProcessor, DateTime.Now.AddMinutes(-15));
+            Pump(100);
+            int sent = Output().Length;
+            Pump(200);
+            Assert.Equal(sent, Output().Length);
         }
     }
 }

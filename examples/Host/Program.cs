@@ -1,7 +1,8 @@
 // Stand-in for a VST host: it does the host's part for the MidiProcessor plug-in and no more.
 // It creates the plug-in through its command stub, asks CanDo, opens the editor, uses the editor
 // window as a user would (stand-in devices, options, one message), sends MIDI in, runs audio
-// blocks with audio thru on and off, prints what came back, saves the chunk and restores it.
+// blocks with audio thru on and off, prints what came back and the L and R meters, saves the chunk
+// and restores it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,7 +67,7 @@ namespace Host
             timer.Start();
         }
 
-        private void Blocks(IVstPlugin plugin, int count, string label)
+        private void Blocks(IVstPlugin plugin, Form window, int count, string label)
         {
             VstPluginAudioProcessorBase audio = (VstPluginAudioProcessorBase)plugin.GetInstance<IVstPluginAudioProcessor>();
             VstAudioBuffer[] inputs = { new VstAudioBuffer(256), new VstAudioBuffer(256) };
@@ -78,7 +79,8 @@ namespace Host
                 audio.Process(inputs, outputs);
                 Application.DoEvents();
             }
-            Console.WriteLine(label + ": in " + inputs[0][20].ToString("0.000") + ", out " + outputs[0][20].ToString("0.000") + " " + outputs[1][20].ToString("0.000"));
+            ProgressBar[] meters = window.Controls.OfType<ProgressBar>().ToArray();
+            Console.WriteLine(label + ": in " + inputs[0][20].ToString("0.000") + ", out " + outputs[0][20].ToString("0.000") + " " + outputs[1][20].ToString("0.000") + ", meters L " + meters[1].Value + " R " + meters[2].Value);
         }
 
         private void Run()
@@ -106,10 +108,10 @@ namespace Host
             window.Controls.OfType<Button>().First(b => b.Text == "Send all").PerformClick();
 
             plugin.GetInstance<IVstMidiProcessor>().Process(new VstEventCollection { new VstMidiEvent(0, 0, 0, new byte[] { 0x90, 64, 100 }, 0, 0) });
-            Blocks(plugin, 4, "Audio thru on");
+            Blocks(plugin, window, 20, "Audio thru on");
             Check(window, "Audio thru", false);
             ((VstPluginWithInterfaceManagerBase)plugin).Resume();
-            Blocks(plugin, 1, "Audio thru off");
+            Blocks(plugin, window, 20, "Audio thru off");
 
             using (FileStream chunk = File.Create(file))
                 plugin.GetInstance<IVstPluginPersistence>().WritePrograms(chunk, plugin.GetInstance<IVstPluginPrograms>().Programs);

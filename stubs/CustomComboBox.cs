@@ -1,3 +1,4 @@
+// Stand-in for the maker's control library (Lanvero.Controls): only the CustomComboBox that MidiProcessor uses.
 using System;
 using System.Windows.Forms;
 

@@ -1,6 +1,5 @@
 // Stand-in for NAudio's MIDI classes: only the members MidiProcessor calls. Devices are files in $MIDI_DEVICE_DIR.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -59,11 +58,10 @@ namespace NAudio.Midi
         public Manufacturers Manufacturer { get { return Manufacturers.Microsoft; } }
     }
 
-    // Device files (*.in, *.out) in $MIDI_DEVICE_DIR, and the set of device paths open in this process.
+    // Device files (*.in, *.out) in $MIDI_DEVICE_DIR. An open device holds a lock file beside its file
+    // (NAME.out.lock), so that it is held by one program at a time, as a MIDI port is.
     internal static class MidiDevices
     {
-        private static readonly HashSet<string> open = new HashSet<string>();
-
         public static string[] List(string extension)
         {
             string dir = Environment.GetEnvironmentVariable("MIDI_DEVICE_DIR");
@@ -89,21 +87,19 @@ namespace NAudio.Midi
 
         public static void Acquire(string path, string function)
         {
-            lock (open)
+            try
             {
-                if (!open.Add(path))
-                {
-                    throw new MmException(MmResult.AlreadyAllocated, function);
-                }
+                new FileStream(path + ".lock", FileMode.CreateNew).Dispose();
+            }
+            catch (IOException)
+            {
+                throw new MmException(MmResult.AlreadyAllocated, function);
             }
         }
 
         public static void Release(string path)
         {
-            lock (open)
-            {
-                open.Remove(path);
-            }
+            File.Delete(path + ".lock");
         }
     }
 

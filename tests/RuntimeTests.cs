@@ -3,8 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Jacobi.Vst.Core;
 using Jacobi.Vst.Framework;
-using NAudio;
-using NAudio.Midi;
 using Xunit;
 
 namespace MidiProcessor
@@ -24,14 +22,23 @@ namespace MidiProcessor
         }
 
         [Fact]
-        public void OutputDeviceGetsWhatIsSentAndIsAllocatedOnce()
+        public void OutputDeviceGetsWhatIsSentAndIsHeldByOneWindowUntilItCloses()
         {
             MidiProcessorUI ui = Start();
             OpenOutput(ui);
             Assert.Equal("Synth", ui.MidiOutList.Text);
             ui.SendMessage(new MessageItem { Channel = 0x90, Param1 = 60, Param2 = 100 });
             Assert.True(Until(() => Output().Contains("90 3C 64")));
-            Assert.Equal(MmResult.AlreadyAllocated, Assert.Throws<MmException>(() => new MidiOut(0)).Result);
+            MidiProcessorUI other = Start();
+            string refused = null;
+            WhenShown<Form>(f => { refused = f.Text; f.Close(); });
+            OpenOutput(other);
+            Assert.Empty(other.MidiOutDevice);
+            Assert.Equal("Error", refused);
+            ui.Show();
+            ui.Close();
+            OpenOutput(other);
+            Assert.Single(other.MidiOutDevice);
         }
 
         [Fact]

@@ -121,8 +121,10 @@ namespace Host
             IVstPlugin restored = new PluginCommandStub().CreatePlugin(this);
             using (FileStream chunk = File.OpenRead(file))
                 restored.GetInstance<IVstPluginPersistence>().ReadPrograms(chunk, restored.GetInstance<IVstPluginPrograms>().Programs);
-            ListView list = Window(restored).Controls.OfType<ListView>().First();
+            window = Window(restored);
+            ListView list = window.Controls.OfType<ListView>().First();
             Console.WriteLine("Restored messages: " + string.Join(", ", list.Items.Cast<ListViewItem>().Select(i => i.Text)));
+            window.Close();
         }
     }
 }

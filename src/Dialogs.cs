@@ -59,10 +59,13 @@ namespace MidiProcessor
         /// <summary>
         /// Removes variable index. Messages hold variables by index (1-based in Variables, 0-based
         /// in a variable message's Trans1.Channel): those on a later variable keep it, and those on
-        /// this one no longer take a variable.
+        /// this one no longer take a variable. A variable that is the only one of a variable message
+        /// stays, as that message needs one.
         /// </summary>
         private void Remove(int index)
         {
+            if (ui.mList.Any(m => m.Type == (int)MessageTypes.Variable && m.Trans1.Channel.SequenceEqual(new[] { index })))
+                return;
             ui.variables.RemoveAt(index);
             // Linked twins share these objects, so each is renumbered once.
             foreach (Dictionary<string, int> variables in ui.mList.Select(m => m.Variables).Distinct())

@@ -51,16 +51,25 @@ namespace MidiProcessor
             MidiProcessorUI ui = Start();
             OpenOutput(ui);
             ui.variables.Add(new Var { Name = "Note", UBound = 100, Value = 5 });
+            ui.variables.Add(new Var { Name = "Gone", UBound = 100 });
             ui.variables.Add(new Var { Name = "Vel", UBound = 100, Value = 50 });
-            AddMessage(ui, MessageTypes.Note, "Data 1", 60, "Data 2", 10, "Data 2 from variable", 2);
-            AddMessage(ui, MessageTypes.Note, "Data 1", 62, "Data 2", 10, "Data 2 from variable", 1);
+            AddMessage(ui, MessageTypes.Variable, "Operation", 0, "Value", 40);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 60, "Data 2", 10, "Data 2 from variable", 3);
+            AddMessage(ui, MessageTypes.Note, "Data 1", 62, "Data 2", 10, "Data 2 from variable", 2);
+            int kept = 0;
             WhenShown<ManageVariables>(d =>
             {
-                ((ListBox)d.Fields["Variables"]).SelectedIndex = 0;
-                d.Controls.OfType<Button>().First(b => b.Text == "Remove").PerformClick();
+                ListBox list = (ListBox)d.Fields["Variables"];
+                Button remove = d.Controls.OfType<Button>().First(b => b.Text == "Remove");
+                list.SelectedIndex = 0;
+                remove.PerformClick();
+                kept = ui.variables.Count;
+                list.SelectedIndex = 1;
+                remove.PerformClick();
                 d.Close();
             });
             Press(ui, "button25_Click");
+            Assert.Equal(3, kept);
             ui.SendAll();
             Assert.True(Until(() => Output().Length == 2));
             Assert.Equal(new[] { "90 3C 3C", "90 3E 0A" }, Output());

@@ -440,13 +440,18 @@ namespace MidiProcessor
                                             _plugin._midiProcessor.SpecialEvents[i].Trans1.Filter)
                                         {
                                             // The stopped repeat's queued event is dropped too, so
-                                            // it cannot fire after the stop.
+                                            // it cannot fire after the stop. Such a repeat has not
+                                            // started, so only a running one counts in this.ctr.
                                             if (_plugin._midiProcessor.MessageEvents.Contains(_plugin._midiProcessor.SpecialEvents[i].Event))
                                             {
                                                 _plugin._midiProcessor.MessageEvents.Remove(_plugin._midiProcessor.SpecialEvents[i].Event);
+                                                mec--;
+                                            }
+                                            else
+                                            {
+                                                this.ctr--;
                                             }
                                             _midiProcessor.SpecialEvents.RemoveAt(i);
-                                            this.ctr--;
                                             _plugin.InvokeOnUI((MessageItem msg) => { _plugin._pluginEditor.listView.Items[_plugin._pluginEditor.mList.IndexOf(msg)].Text = _plugin._pluginEditor.listView.Items[_plugin._pluginEditor.mList.IndexOf(msg)].Text.Replace(" [R]", ""); }, item);
                                             break;
                                         }

@@ -52,6 +52,17 @@ namespace MidiProcessor
                 Assert.Equal(sent, Output().Length);
                 new System.IO.FileStream(System.IO.Path.Combine(folder, "Synth.out"), System.IO.FileMode.Truncate, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete).Dispose();
             }
+            // The foot-switch stop queued ahead of the fade drops it before it starts; the fade
+            // sent next runs.
+            lock (ui._plugin._midiProcessor.MessageEvents)
+            {
+                ui.SendMessage(0);
+                ui.SendMessage(2);
+            }
+            Pump(100);
+            Assert.Empty(Values());
+            ui.SendMessage(0);
+            Assert.True(Until(() => Values().Count(v => v == 0) >= 2));
         }
 
         [Fact]

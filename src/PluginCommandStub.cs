@@ -27,7 +27,7 @@ namespace MidiProcessor
         /// Claims support only for sending and receiving VST events and MIDI events and for
         /// receiving time info; every other capability is answered No.
         /// </summary>
-        public VstCanDoResult CanDo(string cando)
+        public override VstCanDoResult CanDo(string cando)
         {
             VstPluginCanDo canDo = ParsePluginCanDo(cando);
             if (canDo == VstPluginCanDo.ReceiveVstEvents

@@ -58,7 +58,7 @@ namespace Jacobi.Vst.Core
         public byte[] SysExData { get; }
     }
 
-    public enum VstCanDoResult { No = -1, Yes = 1 }
+    public enum VstCanDoResult { No = -1, Unknown = 0, Yes = 1 }
 
     public enum VstPluginCanDo
     {
@@ -140,6 +140,12 @@ namespace Jacobi.Vst.Core.Plugin
         public virtual bool SetSpeakerArrangement(VstSpeakerArrangement saInput, VstSpeakerArrangement saOutput)
         {
             return false;
+        }
+
+        // What the host asks through the stub; the library knows no capability of its own.
+        public virtual VstCanDoResult CanDo(string cando)
+        {
+            return VstCanDoResult.Unknown;
         }
 
         public virtual bool EditorKeyDown(byte ascii, VstVirtualKey virtualKey, VstModifierKeys modifers)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Jacobi.Vst.Core;
+using Jacobi.Vst.Core.Plugin;
 using Jacobi.Vst.Framework;
 using Jacobi.Vst.Framework.Plugin;
 using Xunit;
@@ -33,7 +34,7 @@ namespace MidiProcessor
             if (folder == null)
                 Devices("Synth.out");
             WhenShown<Welcome>(w => ((Button)w.AcceptButton).PerformClick());
-            PluginCommandStub stub = new PluginCommandStub();
+            StdPluginCommandStub stub = new PluginCommandStub();
             Plugin plugin = (Plugin)stub.CreatePlugin(this);
             Assert.Equal(VstCanDoResult.Yes, stub.CanDo("receiveVstMidiEvent"));
             Assert.Equal(VstCanDoResult.No, stub.CanDo("offline"));

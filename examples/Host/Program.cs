@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Jacobi.Vst.Core;
+using Jacobi.Vst.Core.Plugin;
 using Jacobi.Vst.Framework;
 using Jacobi.Vst.Framework.Plugin;
 using Lanvero.Controls;
@@ -86,7 +87,7 @@ namespace Host
         private void Run()
         {
             string file = Path.GetFullPath("host-chunk.bin");
-            PluginCommandStub stub = new PluginCommandStub();
+            StdPluginCommandStub stub = new PluginCommandStub();
             IVstPlugin plugin = stub.CreatePlugin(this);
             foreach (string canDo in new[] { "sendVstEvents", "sendVstMidiEvent", "receiveVstEvents", "receiveVstMidiEvent", "receiveVstTimeInfo", "offline" })
                 Console.WriteLine("CanDo " + canDo + ": " + stub.CanDo(canDo));

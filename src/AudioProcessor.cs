@@ -354,13 +354,15 @@ namespace MidiProcessor
                                 // 882 frames. NoteLength 0 means no variable is used.
                                 int length2 = (ev.NoteLength == 0 ? (int)Math.Max(1, evt.DeltaFrames) : (int)Math.Max(1, evt.DeltaFrames + _plugin._pluginEditor.variables()[ev.NoteLength - 1].Value * ev.Param * this.SampleRate / 1000));
                                 // Tempo-based wait: Detune / NoteOffVelocity beats at the current
-                                // BPM, times 60000 milliseconds, waited in frames. Example: 1 / 4 at
-                                // 120 BPM gives 125 ms.
-                                double length = ev.Detune * 1.0 / ev.NoteOffVelocity / _plugin._pluginEditor.getBPM() * 60000 + rest2;
+                                // BPM, times 60 seconds, in frames. Example: 1 / 4 at 120 BPM gives
+                                // 125 ms, 5512.5 frames at 44100 Hz.
+                                double length = ev.Detune * 1.0 / ev.NoteOffVelocity / _plugin._pluginEditor.getBPM() * 60 * this.SampleRate + rest2;
                                 // The fractional part is carried into the next wait so repeated
                                 // rounding does not make the sequence drift.
                                 rest2 = length - (int)length;
-                                Waiting = ev.NoteOffset == 1 ? length2 : (int)(length * this.SampleRate / 1000);
+                                // At least one frame, as length2: the loop stops below, and with
+                                // no wait pending the rest of the queue would be cleared.
+                                Waiting = ev.NoteOffset == 1 ? length2 : Math.Max(1, (int)length);
                                 _midiProcessor.MessageEvents.Remove(evt);
                                 mec--;
                                 ctr--;

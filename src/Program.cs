@@ -21,6 +21,13 @@ namespace MidiProcessor
             AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs args) {
                 string resourceName = Infos.ProductName() + ".Resources." + new AssemblyName(args.Name).Name + ".dll";
 
+                // An assembly loaded before is handed out again, so its types exist only once.
+                Assembly loaded;
+                if (_assemblies.TryGetValue(resourceName, out loaded))
+                {
+                    return loaded;
+                }
+
                 using (Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
                 {
                   

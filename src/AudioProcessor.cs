@@ -173,14 +173,15 @@ namespace MidiProcessor
                             }
                         }
                     }
+
+                    // Output events are cleared after sending, under the same lock, so they go out
+                    // only once and none that another thread adds meanwhile is lost. Anything added
+                    // later in this block is sent on the next call.
+                    if (_hostProcessor != null && _plugin._pluginEditor.toHost)
+                        _hostProcessor.Process(_midiProcessor.Events);
+                    _midiProcessor.Events.Clear();
                 }
                 #endregion
-
-                // Output events are cleared after sending so they go out only once. Anything added
-                // later in this block is sent on the next call.
-                if (_hostProcessor != null && _plugin._pluginEditor.toHost)
-                    _hostProcessor.Process(_midiProcessor.Events);
-                _midiProcessor.Events.Clear();
 
                 #region Neues MIDI-System
 
@@ -472,9 +473,10 @@ namespace MidiProcessor
                                 // MidiDataEx holds NoteLength variable indices followed by the
                                 // argument. NoteOffset selects set (0), increase (1) or decrease
                                 // (2).
-                                int arg = ev.MidiDataEx[ev.NoteLength];
                                 for (int reg = 0; reg < ev.NoteLength; reg++)
                                 {
+                                    // Read for each variable, as a ping-pong step reduces it.
+                                    int arg = ev.MidiDataEx[ev.NoteLength];
                                     Var var = _plugin._pluginEditor.variables()[ev.MidiDataEx[reg]];
                                     switch (ev.NoteOffset)
                                     {

@@ -104,7 +104,7 @@ namespace MidiProcessor
                         {
                             Transform transformDialog = new Transform(new Type(this)) as Transform;
                             _plugin._midiProcessor.transformDialog = transformDialog;
-                            transformDialog.mItem = (MessageItem)MapListVw.SelectedItems[0].Tag;
+                            transformDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (transformDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
                                 if (transformDialog.mItem.Linked != null)
@@ -117,7 +117,7 @@ namespace MidiProcessor
                         {
                             CancelTransform cancelDialog = new CancelTransform(new Type(this)) as
                                                                CancelTransform;
-                            cancelDialog.mItem = (MessageItem)MapListVw.SelectedItems[0].Tag;
+                            cancelDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (cancelDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
                                 if (cancelDialog.mItem.Linked != null)
@@ -142,7 +142,7 @@ namespace MidiProcessor
                         {
                             SendGroup sendDialog = new SendGroup(new Type(this)) as
                                                                SendGroup;
-                            sendDialog.mItem = (MessageItem)MapListVw.SelectedItems[0].Tag;
+                            sendDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (sendDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
                                 if (sendDialog.mItem.Linked != null)
@@ -154,7 +154,7 @@ namespace MidiProcessor
                     case MessageTypes.Variable:
                         {
                             Variable variableDialog = new Variable(new Type(this)) as Variable;
-                            variableDialog.mItem = (MessageItem)MapListVw.SelectedItems[0].Tag;
+                            variableDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (variableDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
                                 if (variableDialog.mItem.Linked != null)
@@ -303,9 +303,10 @@ namespace MidiProcessor
                 string filename = args[1];
                 try
                 {
-                    BinaryReader binRead = new BinaryReader(new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read));
-                    ReadSettings(binRead, true);
-                    binRead.Close();
+                    using (BinaryReader binRead = new BinaryReader(new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read)))
+                    {
+                        ReadSettings(binRead, true);
+                    }
                 }
                 catch (Exception)
                 {
@@ -344,6 +345,10 @@ namespace MidiProcessor
                             {
                                 MessageBox.Show("Device " + MidiOut.DeviceInfo(index).ProductName + " has been already allocated.",
                                 "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                            }
+                            else
+                            {
+                                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                             }
                         }
                     }

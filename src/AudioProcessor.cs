@@ -218,8 +218,10 @@ namespace MidiProcessor
                                     // Per-block increment that moves Memory from Param2 toward
                                     // Program over WaitTime samples. Example: Program 127, Param2
                                     // 0, 256 samples, WaitTime 44100 gives about 0.74 per block.
+                                    // The block that ends the leg sets Program itself, so the fade
+                                    // stops at its end value and does not step past it.
                                     Step = (mi.Program - mi.Param2) * sampleCount * 1.0 / mi.WaitTime;
-                                    mi.Memory += Step;
+                                    mi.Memory = mi.Counter <= sampleCount ? mi.Program : mi.Memory + Step;
                                     byte[] bytes = new byte[] {
                                         mi.Channel,
                                         mi.Param1,

@@ -16,7 +16,7 @@ namespace MidiProcessor
         {
             MidiProcessorUI ui = Start();
             OpenOutput(ui);
-            AddMessage(ui, MessageTypes.ContController, "Name", "Fade", "Controller", 7, "End value", 127, "Duration (samples)", 11025);
+            AddMessage(ui, MessageTypes.ContController, "Name", "Fade", "Controller", 7, "End value", 100, "Duration (samples)", 11025);
             ui.SendAll();
             Assert.True(Until(() => ui.listView.Items[0].Text == "Fade [R]"));
             Assert.True(Until(() => ui.listView.Items[0].Text == "Fade"));
@@ -24,7 +24,7 @@ namespace MidiProcessor
             int[] values = Values();
             Assert.InRange(values.Length, 30, 50);
             Assert.Equal(values.OrderBy(v => v), values);
-            Assert.Equal(127, values.Last());
+            Assert.Equal(100, values.Last());
             Assert.Empty(ui._plugin._midiProcessor.SpecialEvents);
         }
 

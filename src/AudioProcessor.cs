@@ -9,7 +9,7 @@ namespace MidiProcessor
 
     internal class AudioProcessor : VstPluginAudioProcessorBase
     {
-        private int Waiting;
+        public int Waiting;
         private double Step;
         private Plugin _plugin;
         private MidiProcessor _midiProcessor;

@@ -416,6 +416,7 @@ namespace MidiProcessor
                     mp.Transformations.Clear();
                     _plugin._audioProcessor.mec = 0;
                     _plugin._audioProcessor.ctr = 0;
+                    _plugin._audioProcessor.Waiting = 0;
                 }
             }
             foreach (ListViewItem item in MapListVw.Items)

@@ -63,6 +63,13 @@ namespace MidiProcessor
             Assert.True(Until(() => ui._plugin._audioProcessor.mec == 0));
             Pump(400);
             Assert.Empty(Output());
+            // A wait that has begun is cleared too: the next message does not wait for it.
+            ui.mList[0].WaitTime = 5000;
+            ui.SendAll();
+            Input("90 01 01");
+            Assert.True(Until(() => ui._plugin._audioProcessor.mec == 0));
+            ui.SendMessage(1);
+            Assert.True(Until(() => Output().Length == 1, 2000));
         }
 
         [Fact]

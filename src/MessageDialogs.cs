@@ -416,10 +416,10 @@ namespace MidiProcessor
 
         protected override bool Store(MessageItem mi)
         {
+            if (channels.CheckedIndices.Count == 0)
+                return false;
             mi.Trans1.Channel = channels.CheckedIndices.Cast<int>().ToList();
             mi.Trans1.Status = kinds.CheckedIndices.Cast<int>().Select(k => 0x80 + 16 * k).ToList();
-            if (mi.Trans1.Channel.Count == 0)
-                return false;
             mi.Trans1.Filter = filter.Checked;
             mi.Trans2.Status[0] = Status() & 0xF0;
             mi.Trans2.Channel[0] = Status() & 0x0F;

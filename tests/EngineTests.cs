@@ -98,6 +98,15 @@ namespace MidiProcessor
                 "In: data 1", 1, "In: data 1 from", 1, "Kind", 3, "Out: data 1", 1, "Out: data 1 from", 7, "Out: data 2", 2, "Out: data 2 to", 63);
             MessageItem transform = ui.mList[0];
             AddMessage(ui, MessageTypes.CancelTransform, "Transformations", new[] { 0 });
+            // OK refused with no channel, then Cancel, leaves the transformation as it was.
+            WhenShown<Transform>(d =>
+            {
+                ((System.Windows.Forms.CheckedListBox)d.Fields["Channels"]).SetItemChecked(0, false);
+                ((System.Windows.Forms.Button)d.AcceptButton).PerformClick();
+                ((System.Windows.Forms.Button)d.CancelButton).PerformClick();
+            });
+            DoubleClick(ui, 0);
+            Assert.Equal(new[] { 0 }, transform.Trans1.Channel);
             ui.SendMessage(0);
             Assert.True(Until(() => ui._plugin._midiProcessor.Transformations.Contains(transform)));
             Assert.True(Until(() => ui.listView.Items[0].Text.EndsWith(" [R]")));

@@ -656,7 +656,11 @@ namespace MidiProcessor
                                     }
                                     else
                                     {
-                                        _midiProcessor.eventsFromMidiIn.Add(evt);
+                                        // The MIDI inputs add to this list from their own thread.
+                                        lock (_midiProcessor.eventsFromMidiIn)
+                                        {
+                                            _midiProcessor.eventsFromMidiIn.Add(evt);
+                                        }
                                     }
                                 }
                                 _midiProcessor.MessageEvents.Remove(evt);
@@ -688,7 +692,11 @@ namespace MidiProcessor
                                     }
                                     else
                                     {
-                                        _midiProcessor.eventsFromMidiIn.Add(evt);
+                                        // The MIDI inputs add to this list from their own thread.
+                                        lock (_midiProcessor.eventsFromMidiIn)
+                                        {
+                                            _midiProcessor.eventsFromMidiIn.Add(evt);
+                                        }
                                     }
                                 }
                                 _midiProcessor.MessageEvents.Remove(evt);

@@ -304,7 +304,7 @@ namespace MidiProcessor
                     break;
                 case MessageTypes.Wait:
                     // Param1 = 0: WaitTime milliseconds; else Param1 / Param2 beats at the tempo.
-                    // A variable lengthens it by Program milliseconds a unit.
+                    // A variable lengthens a wait in milliseconds by Program milliseconds a unit.
                     bool milliseconds = mi.Param1 == 0;
                     int frames = Math.Max(1, (int)(mi.WaitTime * _plugin._audioProcessor.SampleRate / 1000));
                     VstMidiEvent wait = new VstMidiEvent(milliseconds ? frames : 1, VariableOf(mi, "Wait"), milliseconds ? 1 : 0, null, mi.Param1, Math.Max((byte)1, mi.Param2));

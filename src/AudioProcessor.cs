@@ -225,7 +225,7 @@ namespace MidiProcessor
                                     byte[] bytes = new byte[] {
                                         mi.Channel,
                                         mi.Param1,
-                                        (mi.Memory > 0 ? (byte)Math.Min(127, mi.Memory) : (byte)0),
+                                        (mi.Memory > 0 ? (byte)mi.Memory : (byte)0),
                                         0
                                     };
                                     if (mi.Counter <= 0)

@@ -145,7 +145,6 @@ namespace MidiProcessor
             }
 
             writer.Write(_plugin.mList.Count);
-            Triggers TriggersList = new Triggers();
             foreach (MessageItem mlib in _plugin.mList)
             {
                 writer.Write(mlib.BankChangeState);
@@ -582,7 +581,7 @@ namespace MidiProcessor
                 return;
             }
 
-            if (MessageBox.Show(this, string.Format("Are you sure you want to delete this preset?", 0), "Delete a preset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) ==  DialogResult.Yes)
+            if (MessageBox.Show(this, "Are you sure you want to delete this preset?", "Delete a preset", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) ==  DialogResult.Yes)
             {
                 // The preset and its combo entry are removed at the same index so the two lists
                 // stay aligned.
@@ -651,7 +650,7 @@ namespace MidiProcessor
 
             // ShowDialog blocks, so this runs only after the dialog closes and turns learn mode
             // off.
-            _plugin._midiProcessor.LearnMode = 0;
+            _plugin._midiProcessor.LearnMode = (int)LearnModes.None;
         }
 
         void MidiProcessorUI_FormClosing(object sender, FormClosingEventArgs e)

@@ -24,7 +24,7 @@ namespace MidiProcessor
                 {
                     case MessageTypes.Note:
                         {
-                            Controller controllerDialog = new Controller(new Type(this)) as Controller;
+                            Controller controllerDialog = new Controller(new Type(this));
                             _plugin._midiProcessor.controllerDialog = controllerDialog;
                             controllerDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (controllerDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -37,7 +37,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.BankProgramChange:
                         {
-                            BankProgramChange bankProgramChange = new BankProgramChange(new Type(this)) as BankProgramChange;
+                            BankProgramChange bankProgramChange = new BankProgramChange(new Type(this));
                             _plugin._midiProcessor.bankDialog = bankProgramChange;
                             bankProgramChange.mItem = (MessageItem)hit.Item.Tag;
                             if (bankProgramChange.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -50,7 +50,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.Wait:
                         {
-                            Wait waitDialog = new Wait(new Type(this)) as Wait;
+                            Wait waitDialog = new Wait(new Type(this));
                             _plugin._midiProcessor.waitDialog = waitDialog;
                             waitDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (waitDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -63,7 +63,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.ContController:
                         {
-                            ContController contControllerDialog = new ContController(new Type(this)) as ContController;
+                            ContController contControllerDialog = new ContController(new Type(this));
                             _plugin._midiProcessor.contControllerDialog = contControllerDialog;
                             contControllerDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (contControllerDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -76,7 +76,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.SysEx:
                         {
-                            SysEx sysexDialog = new SysEx(new Type(this)) as SysEx;
+                            SysEx sysexDialog = new SysEx(new Type(this));
                             _plugin._midiProcessor.sysexDialog = sysexDialog;
                             sysexDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (sysexDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -89,7 +89,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.AnyMM:
                         {
-                            AnyMIDIMessage anymmDialog = new AnyMIDIMessage(new Type(this)) as AnyMIDIMessage;
+                            AnyMIDIMessage anymmDialog = new AnyMIDIMessage(new Type(this));
                             _plugin._midiProcessor.anymmDialog = anymmDialog;
                             anymmDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (anymmDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -102,7 +102,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.Transform:
                         {
-                            Transform transformDialog = new Transform(new Type(this)) as Transform;
+                            Transform transformDialog = new Transform(new Type(this));
                             _plugin._midiProcessor.transformDialog = transformDialog;
                             transformDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (transformDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
@@ -115,8 +115,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.CancelTransform:
                         {
-                            CancelTransform cancelDialog = new CancelTransform(new Type(this)) as
-                                                               CancelTransform;
+                            CancelTransform cancelDialog = new CancelTransform(new Type(this));
                             cancelDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (cancelDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
@@ -128,7 +127,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.StopContController:
                         {
-                            StopContController stopDialog = new StopContController(new Type(this)) as StopContController;
+                            StopContController stopDialog = new StopContController(new Type(this));
                             stopDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (stopDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
@@ -140,8 +139,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.SendGroup:
                         {
-                            SendGroup sendDialog = new SendGroup(new Type(this)) as
-                                                               SendGroup;
+                            SendGroup sendDialog = new SendGroup(new Type(this));
                             sendDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (sendDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
@@ -153,7 +151,7 @@ namespace MidiProcessor
                         }
                     case MessageTypes.Variable:
                         {
-                            Variable variableDialog = new Variable(new Type(this)) as Variable;
+                            Variable variableDialog = new Variable(new Type(this));
                             variableDialog.mItem = (MessageItem)hit.Item.Tag;
                             if (variableDialog.ShowDialog(this) == System.Windows.Forms.DialogResult.Yes)
                             {
@@ -332,9 +330,7 @@ namespace MidiProcessor
                     {
                         try
                         {
-                            MidiOut activeMidiOut;
-                            activeMidiOut = new MidiOut(index);
-                            MidiOutDevice.Add(activeMidiOut);
+                            MidiOutDevice.Add(new MidiOut(index));
                             mouts.Add(index);
                         }
                         catch (NAudio.MmException ex)

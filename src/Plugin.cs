@@ -173,7 +173,7 @@ namespace MidiProcessor
                 IVstMidiProcessor midiProcessor = null;
                 if (Host != null)
                 {
-                    midiProcessor = ((IExtensible)Host).GetInstance<IVstMidiProcessor>();
+                    midiProcessor = Host.GetInstance<IVstMidiProcessor>();
                 }
 
                 if (midiProcessor != null)

@@ -102,8 +102,8 @@ namespace MidiProcessor
             WhenShown<Transform>(d =>
             {
                 ((System.Windows.Forms.CheckedListBox)d.Fields["Channels"]).SetItemChecked(0, false);
-                ((System.Windows.Forms.Button)d.AcceptButton).PerformClick();
-                ((System.Windows.Forms.Button)d.CancelButton).PerformClick();
+                d.AcceptButton.PerformClick();
+                d.CancelButton.PerformClick();
             });
             DoubleClick(ui, 0);
             Assert.Equal(new[] { 0 }, transform.Trans1.Channel);

@@ -33,7 +33,7 @@ namespace MidiProcessor
         {
             if (folder == null)
                 Devices("Synth.out");
-            WhenShown<Welcome>(w => ((Button)w.AcceptButton).PerformClick());
+            WhenShown<Welcome>(w => w.AcceptButton.PerformClick());
             StdPluginCommandStub stub = new PluginCommandStub();
             Plugin plugin = (Plugin)stub.CreatePlugin(this);
             Assert.Equal(VstCanDoResult.Yes, stub.CanDo("receiveVstMidiEvent"));

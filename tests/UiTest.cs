@@ -37,7 +37,7 @@ namespace MidiProcessor
         {
             if (folder == null)
                 Devices("Keys.in", "Synth.out");
-            WhenShown<Welcome>(w => ((Button)w.AcceptButton).PerformClick());
+            WhenShown<Welcome>(w => w.AcceptButton.PerformClick());
             MidiProcessorUI ui = new MidiProcessorUI();
             windows.Add(ui);
             Assert.NotEqual(IntPtr.Zero, ui.Handle);
@@ -108,7 +108,7 @@ namespace MidiProcessor
                 else
                     c.Text = (string)v;
             }
-            ((Button)dialog.AcceptButton).PerformClick();
+            dialog.AcceptButton.PerformClick();
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace Host
         }
 
         /// <summary>
-        /// Presses OK on the next dialog titled title, once it shows.
+        /// Presses button on the next dialog titled title, once it shows.
         /// </summary>
         private static void WhenShown(string title, string button)
         {
@@ -105,7 +105,7 @@ namespace Host
             }
             WhenShown("Add a message", "Note");
             WhenShown("Note or controller", "OK");
-            ((MenuStrip)window.MainMenuStrip).Items[0].PerformClick();
+            window.MainMenuStrip.Items[0].PerformClick();
             window.Controls.OfType<Button>().First(b => b.Text == "Send all").PerformClick();
 
             plugin.GetInstance<IVstMidiProcessor>().Process(new VstEventCollection { new VstMidiEvent(0, 0, 0, new byte[] { 0x90, 64, 100 }, 0, 0) });

@@ -156,7 +156,7 @@ namespace MidiProcessor
                                         byte[] bytes = ev.MidiData;
                                         foreach (NAudio.Midi.MidiOut device in _plugin._pluginEditor.GetMidiOutDevice())
                                         {
-                                            device.Send((int)bytes[0], (int)bytes[1], (int)bytes[2]);
+                                            device.Send(bytes[0], bytes[1], bytes[2]);
                                         }
                                         break;
                                     }
@@ -198,7 +198,7 @@ namespace MidiProcessor
                         for (int ctr = 0; ctr < this.ctr; ctr++)
                         {
                             MessageItem mi = _midiProcessor.SpecialEvents[ctr];
-                            if (mi.Type == 3) // Fade overtime
+                            if (mi.Type == (int)MessageTypes.ContController) // Fade overtime
                             {
                                 mi.Trans2.Filter = true;
                                 if (mi.WaitAfterCounter < mi.WaitAfter)
@@ -290,7 +290,7 @@ namespace MidiProcessor
                                     }
                                 }
                             }
-                            else if (mi.Type == 6) // Transformation
+                            else if (mi.Type == (int)MessageTypes.Transform) // Transformation
                             {
                                 // A transformation that is already active is removed first, so it
                                 // is applied once and its " [R]" tag is not doubled.
@@ -355,7 +355,7 @@ namespace MidiProcessor
                                 // variable-scaled extra in milliseconds converted to frames.
                                 // Example: variable 10, Param 2 at 44100 Hz adds 10 * 2 * 44.1 =
                                 // 882 frames. NoteLength 0 means no variable is used.
-                                int length2 = (ev.NoteLength == 0 ? (int)Math.Max(1, evt.DeltaFrames) : (int)Math.Max(1, evt.DeltaFrames + _plugin._pluginEditor.variables()[ev.NoteLength - 1].Value * ev.Param * this.SampleRate / 1000));
+                                int length2 = (ev.NoteLength == 0 ? Math.Max(1, evt.DeltaFrames) : (int)Math.Max(1, evt.DeltaFrames + _plugin._pluginEditor.variables()[ev.NoteLength - 1].Value * ev.Param * this.SampleRate / 1000));
                                 // Tempo-based wait: Detune / NoteOffVelocity beats at the current
                                 // BPM, times 60 seconds, in frames. Example: 1 / 4 at 120 BPM gives
                                 // 125 ms, 5512.5 frames at 44100 Hz.
@@ -513,19 +513,19 @@ namespace MidiProcessor
                                                     break;
                                                 case 2:
                                                     int prev = var.Value;
-                                                    // topic is zero when UBound equals LBound, so arg %=
-                                                    // topic needs a variable with a non-empty range.
-                                                    int topic = 2 * (var.UBound - var.LBound);
-                                                    arg %= topic;
+                                                    // period is zero when UBound equals LBound, so arg %=
+                                                    // period needs a variable with a non-empty range.
+                                                    int period = 2 * (var.UBound - var.LBound);
+                                                    arg %= period;
                                                     int bufup = var.Up ? 1 : -1;
                                                     int buf = var.Value + bufup * arg - var.LBound;
                                                     // Triangle (ping-pong) wrap between LBound and
-                                                    // UBound with period topic. Example: LBound 0,
-                                                    // UBound 4 gives topic 8. With Value 3, moving up
+                                                    // UBound, repeating every period. Example: LBound 0,
+                                                    // UBound 4 gives period 8. With Value 3, moving up
                                                     // and arg 3, buf is 6 and the result is 4 * |0.25 *
                                                     // (6 - 8)| = 2, so the value bounces off 4 back down
                                                     // to 2.
-                                                    var.Value = (int)(var.LBound + topic / 2 * Math.Abs(2.0 / topic * (buf - topic * Math.Floor(buf * 1.0 / topic + 0.5))));
+                                                    var.Value = (int)(var.LBound + period / 2 * Math.Abs(2.0 / period * (buf - period * Math.Floor(buf * 1.0 / period + 0.5))));
                                                     // Flip direction when the unwrapped target passed
                                                     // UBound within one half period. In the example
                                                     // above, 3 + 3 = 6 lies in [4, 8), so Up becomes
@@ -564,11 +564,11 @@ namespace MidiProcessor
                                                         var.Up = false;
                                                     }
                                                     int prev = var.Value;
-                                                    int topic = 2 * (var.UBound - var.LBound);
-                                                    arg %= topic;
+                                                    int period = 2 * (var.UBound - var.LBound);
+                                                    arg %= period;
                                                     int bufup = var.Up ? 1 : -1;
                                                     int buf = var.Value + bufup * arg - var.LBound;
-                                                    var.Value = (int)(var.LBound + topic / 2 * Math.Abs(2.0 / topic * (buf - topic * Math.Floor(buf * 1.0 / topic + 0.5))));
+                                                    var.Value = (int)(var.LBound + period / 2 * Math.Abs(2.0 / period * (buf - period * Math.Floor(buf * 1.0 / period + 0.5))));
                                                     if (prev + bufup * arg >= var.UBound && prev + bufup * arg < 2 * var.UBound - var.LBound)
                                                     {
                                                         var.Up = false;
@@ -593,31 +593,31 @@ namespace MidiProcessor
                                 if (((evt.EventType == VstEventTypes.MidiEvent && ((VstMidiEvent)evt).MidiData != null) ||
                                 (((VstMidiEvent)evt).MidiDataEx != null || evt.EventType != VstEventTypes.MidiEvent)))
                                 {
-                                    int bitdeltaframes = ((VstMidiEvent)evt).NoteOffset;
+                                    int variableFlags = ((VstMidiEvent)evt).NoteOffset;
                                     // NoteOffset is used as bit flags: 4 takes data byte 2 from a
                                     // variable, 2 takes data byte 1, and 1 takes the channel.
                                     // Otherwise the stored MidiDataEx byte is used. Each variable
                                     // value is offset by MidiDataEx[4..6].
                                     if (evt.DeltaFrames == -20) // Dynamic Messages
                                     {
-                                        if (bitdeltaframes / 4 > 0)
+                                        if (variableFlags / 4 > 0)
                                         {
                                             ((VstMidiEvent)evt).MidiData[2] = (byte)(_plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[2]].Value + ((VstMidiEvent)evt).MidiDataEx[6]);
-                                            bitdeltaframes %= 4;
+                                            variableFlags %= 4;
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[2] = (byte)((VstMidiEvent)evt).MidiDataEx[2]; }
-                                        if (bitdeltaframes / 2 > 0)
+                                        if (variableFlags / 2 > 0)
                                         {
                                             ((VstMidiEvent)evt).MidiData[1] = (byte)(_plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[1]].Value + ((VstMidiEvent)evt).MidiDataEx[5]);
-                                            bitdeltaframes %= 2;
+                                            variableFlags %= 2;
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[1] = (byte)((VstMidiEvent)evt).MidiDataEx[1]; }
-                                        if (bitdeltaframes > 0)
+                                        if (variableFlags > 0)
                                         {
-                                            int length2 = Math.Max(0, (int)(((VstMidiEvent)evt).NoteOffVelocity));
-                                            ((VstMidiEvent)evt).MidiData[0] = (byte)(Math.Min(15, _plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[0]].Value + ((VstMidiEvent)evt).MidiDataEx[4]) + ((length2 + 8) << 4));
+                                            int statusKind = Math.Max(0, (int)(((VstMidiEvent)evt).NoteOffVelocity));
+                                            ((VstMidiEvent)evt).MidiData[0] = (byte)(Math.Min(15, _plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[0]].Value + ((VstMidiEvent)evt).MidiDataEx[4]) + ((statusKind + 8) << 4));
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[0] = (byte)((VstMidiEvent)evt).MidiDataEx[0]; }
@@ -626,24 +626,24 @@ namespace MidiProcessor
                                     {
                                         // The switched variant maps flag 4 to data byte 1 and flag
                                         // 2 to data byte 2, the reverse of -20.
-                                        if (bitdeltaframes / 4 > 0)
+                                        if (variableFlags / 4 > 0)
                                         {
                                             ((VstMidiEvent)evt).MidiData[1] = (byte)(_plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[1]].Value + ((VstMidiEvent)evt).MidiDataEx[5]);
-                                            bitdeltaframes %= 4;
+                                            variableFlags %= 4;
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[1] = (byte)((VstMidiEvent)evt).MidiDataEx[1]; }
-                                        if (bitdeltaframes / 2 > 0)
+                                        if (variableFlags / 2 > 0)
                                         {
                                             ((VstMidiEvent)evt).MidiData[2] = (byte)(_plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[2]].Value + ((VstMidiEvent)evt).MidiDataEx[6]);
-                                            bitdeltaframes %= 2;
+                                            variableFlags %= 2;
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[2] = (byte)((VstMidiEvent)evt).MidiDataEx[2]; }
-                                        if (bitdeltaframes > 0)
+                                        if (variableFlags > 0)
                                         {
-                                            int length2 = Math.Max(0, (int)(((VstMidiEvent)evt).NoteOffVelocity));
-                                            ((VstMidiEvent)evt).MidiData[0] = (byte)((Math.Min(15, _plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[0]].Value + ((VstMidiEvent)evt).MidiDataEx[4]) + ((length2 + 8) << 4)));
+                                            int statusKind = Math.Max(0, (int)(((VstMidiEvent)evt).NoteOffVelocity));
+                                            ((VstMidiEvent)evt).MidiData[0] = (byte)((Math.Min(15, _plugin._pluginEditor.variables()[((VstMidiEvent)evt).MidiDataEx[0]].Value + ((VstMidiEvent)evt).MidiDataEx[4]) + ((statusKind + 8) << 4)));
                                         }
                                         else
                                         { ((VstMidiEvent)evt).MidiData[0] = (byte)((VstMidiEvent)evt).MidiDataEx[0]; }

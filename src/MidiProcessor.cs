@@ -104,15 +104,15 @@ namespace MidiProcessor
             if (swallow)
                 return;
 
-            foreach (MessageItem t in Transformations.ToArray())
+            foreach (MessageItem transform in Transformations.ToArray())
             {
-                if (Matches(t.Trans1, data))
+                if (Matches(transform.Trans1, data))
                 {
-                    if (t.Trans1.Filter)
+                    if (transform.Trans1.Filter)
                         return;
-                    data = new byte[] { (byte)(t.Trans2.Status[0] | t.Trans2.Channel[0]),
-                        Rewrite(t.Trans2.ControllerType, t.Trans2.ControllerV1, t.Trans2.ControllerV2, data[1]),
-                        Rewrite(t.Trans2.ValueType, t.Trans2.ValueV1, t.Trans2.ValueV2, data[2]) };
+                    data = new byte[] { (byte)(transform.Trans2.Status[0] | transform.Trans2.Channel[0]),
+                        Rewrite(transform.Trans2.ControllerType, transform.Trans2.ControllerV1, transform.Trans2.ControllerV2, data[1]),
+                        Rewrite(transform.Trans2.ValueType, transform.Trans2.ValueV1, transform.Trans2.ValueV2, data[2]) };
                 }
             }
 

@@ -212,9 +212,9 @@ namespace MidiProcessor
         }
 
         /// <summary>
-        /// Shows mList; with s the selection stays where it was.
+        /// Shows mList; with keepSelection the selection stays where it was.
         /// </summary>
-        public void FillList(bool s)
+        public void FillList(bool keepSelection)
         {
             int selected = MapListVw.SelectedIndices.Count > 0 ? MapListVw.SelectedIndices[0] : -1;
             MapListVw.BeginUpdate();
@@ -226,7 +226,7 @@ namespace MidiProcessor
                 item.Checked = mi.Enabled;
                 MapListVw.Items.Add(item);
             }
-            if (s && selected >= 0 && selected < MapListVw.Items.Count)
+            if (keepSelection && selected >= 0 && selected < MapListVw.Items.Count)
                 MapListVw.Items[selected].Selected = true;
             MapListVw.EndUpdate();
         }

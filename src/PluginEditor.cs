@@ -207,9 +207,9 @@ namespace MidiProcessor
 
         public bool Mode { get { return _uiWrapper.Instance.Mode; } }
 
-        public void FillList(bool s)
+        public void FillList(bool keepSelection)
         {
-            _uiWrapper.Instance.FillList(s);
+            _uiWrapper.Instance.FillList(keepSelection);
         }
 
         public void SendAll()
